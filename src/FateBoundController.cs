@@ -1116,7 +1116,7 @@ namespace FateBound
                 if (players[i] == ch) { me = true; break; }
             if (!me) return;
 
-            FateChainTopology top = (FateChainTopology)(Plugin.ChainTopology != null ? (int)Plugin.ChainTopology.Value : (int)FateChainTopology.SmartRing);
+            FateChainTopology top = (FateChainTopology)(Plugin.ChainTopology != null ? (int)Plugin.ChainTopology.Value : (int)FateChainTopology.Ring);
 
             if (top == FateChainTopology.AllPairs)
             {
