@@ -969,6 +969,9 @@ namespace FateBound
                 }
             }
 
+            // 每个物理步都在读过之后记下位置：下一步的传送判定和「还在往外跑」都拿它当上一步。
+            lastCenter = ch.Center;
+
             // 没有成对的链时，退回到最近的队友。
             if (partners == 0 && nearest != null)
             {

@@ -787,6 +787,9 @@ namespace FateBound
             cfgPollAt = now + 1f;
             try
             {
+                // The first pass records the Difficulty baseline, so only a later change counts.
+                if (!cfgWatched && Difficulty != null) cfgLastDifficulty = Difficulty.Value;
+
                 // A client following the host skips file reloads entirely. cfgLastText is not
                 // refreshed here, so after leaving the room, a file that differs from the last
                 // text seen triggers one reload.
@@ -799,7 +802,7 @@ namespace FateBound
                 }
 
                 // Catches a Difficulty change made in memory, not through the file. The first pass
-                // only records a baseline because cfgWatched is still false.
+                // recorded the baseline above, so it never counts as a change.
                 if (cfgWatched && Difficulty != null && Difficulty.Value != cfgLastDifficulty)
                 {
                     cfgLastDifficulty = Difficulty.Value;
