@@ -214,8 +214,6 @@ namespace FateBound
 
         private void UpdateInner()
         {
-            active = false;
-
             if (Plugin.Enabled == null || !Plugin.Enabled.Value)
             {
                 Deactivate();
@@ -996,7 +994,7 @@ namespace FateBound
         {
             ResetPenalty();
             sharePrimed = false;
-
+            active = false;
         }
 
         private void ResetPenalty()
