@@ -1001,7 +1001,6 @@ namespace FateBound
         {
             graceTimer = 0f;
             poisonAccum = 0f;
-            dragAccum = 0f;
         }
 
         void Draw()
