@@ -157,7 +157,6 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

@@ -202,17 +202,13 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) => activeSelf = value;
+        public bool activeInHierarchy => transform.parent == null || transform.parent.gameObject.activeInHierarchy;
 
         // Creates T, attaches it, then runs its Awake as Unity does.
         public T AddComponent<T>() where T : Component
         {
             T c = (T)Activator.CreateInstance(typeof(T), true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             Engine.Live.Add(c);
             Engine.Send(c, "Awake");
@@ -668,7 +664,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
