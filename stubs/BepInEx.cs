@@ -41,7 +41,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
             Logger = new ManualLogSource(info.Name);
         }
 
@@ -153,7 +153,7 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly List<KeyValuePair<ConfigDefinition, string>> orphans = new List<KeyValuePair<ConfigDefinition, string>>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
