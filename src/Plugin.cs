@@ -426,7 +426,7 @@ namespace FateBound
                 LinkDiameter, LinkWire, PullDamping
             };
             // Enabled and ToggleByHost are part of the bool payload, so the host's on/off switch
-            // and toggle policy overwrite the client's. Arrays are the wire order: append new
+            // (while the host controls it) and toggle policy overwrite the client's. Arrays are the wire order: append new
             // entries at the end and ship the same order to every player.
             SyncBool = new ConfigEntry<bool>[] {
                 ShareHunger, ShareInjury, SharePoison, DrawChain,
@@ -461,6 +461,8 @@ namespace FateBound
                 // Nothing is enforced until at least one host blob has been applied. Before that,
                 // a client keeps its own Enabled.
                 if (!hostEnabledKnown) return;
+                // With host control off, each player keeps their own switch.
+                if (ToggleByHost != null && !ToggleByHost.Value) return;
                 if (!PhotonNetwork.InRoom) return;
                 if (PhotonNetwork.IsMasterClient) return;
                 if (Enabled == null) return;
@@ -744,6 +746,9 @@ namespace FateBound
             for (int i = 0; i < SyncBool.Length; i++)
                 SyncBool[i].Value = blob[pos + i] != 0;
             pos += SyncBool.Length;
+            // The host's ToggleByHost is applied just above. Off means every player keeps their
+            // own Enabled, so the host's value does not overwrite it.
+            if (ToggleByHost != null && !ToggleByHost.Value) Enabled.Value = wasEnabled;
 
             if (DrawChain != null)
             {

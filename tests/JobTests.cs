@@ -30,6 +30,15 @@ namespace FateBound.Tests
                 w.Host.Press(KeyCode.F9);
                 Assert.False(Plugin.Enabled.Value);
                 Assert.True(w.Noticed("客机按 F9 无效"));
+
+                // Host control off: the client's own switch outlasts the next frame and host blob.
+                Plugin.ToggleByHost.Value = false;
+                byte[] blob = Plugin.BuildSyncBlob();
+                Plugin.ApplySyncBlob(blob);
+                w.Host.Press(KeyCode.F9);
+                w.Run(1);
+                Plugin.ApplySyncBlob(blob);
+                Assert.True(Plugin.Enabled.Value);
             }
         }
 
