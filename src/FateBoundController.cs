@@ -144,6 +144,7 @@ namespace FateBound
         }
 
         private readonly List<ChainLink> links = new List<ChainLink>();
+        private readonly Vector3[] straightPts = new Vector3[17];   // 直线链上供瞄准判定的点
         private readonly List<Character> pairBuf = new List<Character>();
         private readonly List<Character> ringOrder = new List<Character>();
         private bool[] ringUsed = new bool[0];
@@ -662,12 +663,19 @@ namespace FateBound
             for (int i = 0; i < links.Count; i++)
             {
                 ChainLink L = links[i];
-                if (L == null || L.chain == null) continue;
+                if (L == null || L.a == null) continue;
 
                 Character other = L.a == ch ? L.b : L.b == ch ? L.a : null;
                 if (!IsPullable(other)) continue;
 
-                Vector3[] pts = L.chain.Points;
+                Vector3[] pts = L.chain != null ? L.chain.Points : null;
+                // 不用物理链时画的是两人之间的直线，就沿这条直线取点
+                if (Plugin.ChainPhysics != null && !Plugin.ChainPhysics.Value)
+                {
+                    for (int p = 0; p < straightPts.Length; p++)
+                        straightPts[p] = Vector3.Lerp(L.a.Center, L.b.Center, p / (straightPts.Length - 1f));
+                    pts = straightPts;
+                }
                 if (pts == null) continue;
 
                 // 隔一个点采样，取和视线夹角最小的那条链
@@ -1272,6 +1280,8 @@ namespace FateBound
             // 不用物理时只画一条直线。
             if (!usePhysics)
             {
+                L.a = a;
+                L.b = b;
                 L.line.enabled = true;
                 L.line.positionCount = 2;
                 {

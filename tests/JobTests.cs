@@ -220,11 +220,15 @@ namespace FateBound.Tests
             }
         }
 
-        [Fact]
-        public void HoldingMouse1OnTheChainPullsALowerTeammateUp()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void HoldingMouse1OnTheChainPullsALowerTeammateUp(bool chainPhysics)
         {
             using (var w = new World())
             {
+                // Without chain physics the chain is a straight line, aimed at all the same.
+                Plugin.ChainPhysics.Value = chainPhysics;
                 Character me = w.Join(0, 3, 0), mate = w.Join(2, 0, 0);
                 w.Run(5);
                 w.Host.Camera.transform.forward = new Vector3(1, -2, 0);
