@@ -133,6 +133,7 @@ namespace FateBound
             float dist = Vector3.Distance(start, end);
             int n = CountFor(TotalLengthFor(dist));
 
+            bool resampled = false;
             if (points.Length != n)
             {
                 Vector3[] oldPoints = points;
@@ -141,7 +142,6 @@ namespace FateBound
                 render = new Vector3[n];
                 scratch = new Vector3[n];
 
-                bool resampled = false;
                 if (keepShape && oldCount >= 3 && oldPoints.Length >= oldCount)
                 {
                     bool invalid = false;
@@ -162,9 +162,10 @@ namespace FateBound
             tension = 0f;
             pullStart = 0f;
             pullEnd = 0f;
-            hasPrev = false;
-            prevCount = 0;
-            for (int i = 0; i < count; i++)
+            // A kept shape stays the memory the next step starts from.
+            hasPrev = resampled;
+            prevCount = resampled ? n : 0;
+            for (int i = 0; i < count && !resampled; i++)
             {
                 points[i] = Vector3.Lerp(start, end, (float)i / (count - 1));
                 render[i] = points[i];
