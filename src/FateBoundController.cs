@@ -1898,6 +1898,8 @@ namespace FateBound
                 if (L.linkRend != null && L.linkRend.gameObject != null)
                     Destroy(L.linkRend.gameObject);
 
+                if (L.linkMesh != null) Destroy(L.linkMesh);
+                if (L.linkMat != null) Destroy(L.linkMat);
                 L.linkMesh = null;
                 L.linkMat = null;
             }
