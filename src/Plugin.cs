@@ -426,8 +426,8 @@ namespace FateBound
                 LinkDiameter, LinkWire, PullDamping
             };
             // Enabled and ToggleByHost are part of the bool payload, so the host's on/off switch
-            // (while the host controls it) and toggle policy overwrite the client's. Arrays are the wire order: append new
-            // entries at the end and ship the same order to every player.
+            // (while the host controls it) and toggle policy overwrite the client's. Arrays are
+            // the wire order: append new entries at the end and ship the same order to every player.
             SyncBool = new ConfigEntry<bool>[] {
                 ShareHunger, ShareInjury, SharePoison, DrawChain,
                 ChainPhysics, EnableTug,
