@@ -15,14 +15,14 @@ namespace FateBound
         private static bool newInputOk;
 
         private static Type tKeyEnum, tButtonControl;
-        private static System.Reflection.PropertyInfo piKbCurrent, piMsCurrent;
-        private static System.Reflection.MethodInfo miKbIndexer;
-        private static System.Reflection.PropertyInfo piWasPressed, piIsPressed;
-        private static System.Reflection.PropertyInfo piLeft, piRight, piMiddle;
+        private static PropertyInfo piKbCurrent, piMsCurrent;
+        private static MethodInfo miKbIndexer;
+        private static PropertyInfo piWasPressed, piIsPressed;
+        private static PropertyInfo piLeft, piRight, piMiddle;
         private static readonly Dictionary<KeyCode, object> keyCache = new Dictionary<KeyCode, object>();
 
-        private static readonly Dictionary<KeyCode, System.Reflection.PropertyInfo> mouseCache =
-            new Dictionary<KeyCode, System.Reflection.PropertyInfo>();
+        private static readonly Dictionary<KeyCode, PropertyInfo> mouseCache =
+            new Dictionary<KeyCode, PropertyInfo>();
 
         private static void Probe()
         {
@@ -41,26 +41,26 @@ namespace FateBound
                     return;
                 }
 
-                piKbCurrent = tKeyboard.GetProperty("current", System.Reflection.BindingFlags.Static
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                piMsCurrent = tMouse.GetProperty("current", System.Reflection.BindingFlags.Static
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                System.Reflection.PropertyInfo idx = tKeyboard.GetProperty("Item",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic);
+                piKbCurrent = tKeyboard.GetProperty("current", BindingFlags.Static
+                    | BindingFlags.Public | BindingFlags.NonPublic);
+                piMsCurrent = tMouse.GetProperty("current", BindingFlags.Static
+                    | BindingFlags.Public | BindingFlags.NonPublic);
+                PropertyInfo idx = tKeyboard.GetProperty("Item",
+                    BindingFlags.Instance | BindingFlags.Public
+                    | BindingFlags.NonPublic);
                 miKbIndexer = idx != null ? idx.GetGetMethod(true) : null;
                 piWasPressed = tButtonControl.GetProperty("wasPressedThisFrame",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic);
+                    BindingFlags.Instance | BindingFlags.Public
+                    | BindingFlags.NonPublic);
                 piIsPressed = tButtonControl.GetProperty("isPressed",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic);
-                piLeft = tMouse.GetProperty("leftButton", System.Reflection.BindingFlags.Instance
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                piRight = tMouse.GetProperty("rightButton", System.Reflection.BindingFlags.Instance
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                piMiddle = tMouse.GetProperty("middleButton", System.Reflection.BindingFlags.Instance
-                    | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    BindingFlags.Instance | BindingFlags.Public
+                    | BindingFlags.NonPublic);
+                piLeft = tMouse.GetProperty("leftButton", BindingFlags.Instance
+                    | BindingFlags.Public | BindingFlags.NonPublic);
+                piRight = tMouse.GetProperty("rightButton", BindingFlags.Instance
+                    | BindingFlags.Public | BindingFlags.NonPublic);
+                piMiddle = tMouse.GetProperty("middleButton", BindingFlags.Instance
+                    | BindingFlags.Public | BindingFlags.NonPublic);
 
                 // The mouse members are optional. Missing ones only make mouse buttons read as not
                 // pressed.
@@ -130,7 +130,7 @@ namespace FateBound
         {
             try
             {
-                System.Reflection.PropertyInfo btn;
+                PropertyInfo btn;
                 if (!mouseCache.TryGetValue(code, out btn))
                 {
                     switch (code)
