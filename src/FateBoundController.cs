@@ -31,7 +31,7 @@ namespace FateBound
         const int MaxChainCount = 16;
         const int ChainPointHardCap = 200;
 
-        private UnityEngine.Camera cam;
+        private Camera cam;
 
         private Character nearest;
         private Character pullTarget;        // 按住拉人键时才有
@@ -1124,7 +1124,7 @@ namespace FateBound
                 if (players[i] == ch) { me = true; break; }
             if (!me) return;
 
-            FateChainTopology top = (FateChainTopology)(Plugin.ChainTopology != null ? (int)Plugin.ChainTopology.Value : (int)FateChainTopology.Ring);
+            FateChainTopology top = Plugin.ChainTopology != null ? Plugin.ChainTopology.Value : FateChainTopology.Ring;
 
             if (top == FateChainTopology.AllPairs)
             {
