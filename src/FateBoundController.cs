@@ -1284,11 +1284,9 @@ namespace FateBound
                 L.b = b;
                 L.line.enabled = true;
                 L.line.positionCount = 2;
-                {
-                    Vector3 visStart = NearCameraTrim(posA, posB, Vector3.Distance(posA, posB) * 0.5f);
-                    L.line.SetPosition(0, visStart);
-                    L.line.SetPosition(1, posB);
-                }
+                Vector3 visStart = NearCameraTrim(posA, posB, Vector3.Distance(posA, posB) * 0.5f);
+                L.line.SetPosition(0, visStart);
+                L.line.SetPosition(1, posB);
                 if (L.linkRend != null) L.linkRend.enabled = false;
                 ApplyChainColor(L, posA, posB, a == ch || b == ch, aimHint != null && (a == aimHint || b == aimHint));
                 return;
@@ -1309,9 +1307,7 @@ namespace FateBound
             // When the link endpoints change, reset the physics chain between the new pair.
             if (L.a != a || L.b != b)
             {
-                {
-                    L.chain.Reset(posA, posB);
-                }
+                L.chain.Reset(posA, posB);
                 L.a = a;
                 L.b = b;
             }
