@@ -1313,10 +1313,10 @@ namespace FateBound
             }
 
             // 和自己无关的链隔几帧才模拟一次，步长相应放大。
-            int segStride = (a == ch || b == ch) ? 1
-                : (Plugin.FarChainInterval != null ? Mathf.Clamp(Plugin.FarChainInterval.Value, 1, LinkMajorSegs) : 3);
-            if (segStride <= 1 || ((Time.frameCount + L.GetHashCode()) % segStride == 0))
-                L.chain.Step(posA, posB, Time.deltaTime * segStride);
+            int stepStride = (a == ch || b == ch) ? 1
+                : (Plugin.FarChainInterval != null ? Mathf.Clamp(Plugin.FarChainInterval.Value, 1, 10) : 3);
+            if (stepStride <= 1 || ((Time.frameCount + L.GetHashCode()) % stepStride == 0))
+                L.chain.Step(posA, posB, Time.deltaTime * stepStride);
             Vector3[] pt = L.chain.Points;
             int start = 0;
             int end = pt.Length - 1;
