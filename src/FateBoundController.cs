@@ -533,8 +533,8 @@ namespace FateBound
                 float rampSec = Mathf.Max(0.1f, Plugin.DragRampSeconds != null ? Plugin.DragRampSeconds.Value : 4f);
                 float ramp = Mathf.Clamp01(dragAccum / rampSec);
                 float max = (Plugin.MaxDragForce != null ? Plugin.MaxDragForce.Value : 160f) * PullCurve(taut);
-                float siphon = max * DampGain() * Mathf.Clamp01(gap / 5f);
-                return outward * ((max + siphon) * ramp);
+                float damping = max * DampGain() * Mathf.Clamp01(gap / 5f);
+                return outward * ((max + damping) * ramp);
             }
 
             if (-gap > speedDiff)
@@ -989,8 +989,8 @@ namespace FateBound
             if (maxGap > 0f) dragAccum += Time.fixedDeltaTime;
             else dragAccum = 0f;
 
-            float arc = Plugin.VerticalPullScale != null ? Mathf.Clamp01(Plugin.VerticalPullScale.Value) : 0.35f;
-            total.y *= arc;
+            float verticalScale = Plugin.VerticalPullScale != null ? Mathf.Clamp01(Plugin.VerticalPullScale.Value) : 0.35f;
+            total.y *= verticalScale;
             if (hardForce.sqrMagnitude > 0.0001f) { total += hardForce; hardWarned = false; }
 
             if (total.sqrMagnitude <= 0.0001f) return;
@@ -1231,17 +1231,17 @@ namespace FateBound
             }
 
             // 起点：实例 ID 最小的那个。
-            int master = 0;
+            int first = 0;
             for (int i = 1; i < n; i++)
             {
-                if (players[i].GetInstanceID() < players[master].GetInstanceID())
-                    master = i;
+                if (players[i].GetInstanceID() < players[first].GetInstanceID())
+                    first = i;
             }
 
             if (ringUsed.Length < n) ringUsed = new bool[n];
             for (int i = 0; i < n; i++) ringUsed[i] = false;
 
-            int current = master;
+            int current = first;
             for (int step = 0; step < n; step++)
             {
                 ringOrder.Add(players[current]);
