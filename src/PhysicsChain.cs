@@ -435,8 +435,7 @@ namespace FateBound
                 // The point is pushed along the direction of the nearest surface found by the long
                 // probes from the pre-projection position, out past that surface by the radius.
                 // The push is capped like the short-range case.
-                Vector3 inEscape = push * (insideBest + radius);
-                Vector3 fix = (world + inEscape) - world;
+                Vector3 fix = push * (insideBest + radius);
                 float fmag = fix.magnitude;
                 if (fmag > MaxExitStep) fix *= MaxExitStep / fmag;
                 points[i] = world + fix;
